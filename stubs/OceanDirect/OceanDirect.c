@@ -384,28 +384,22 @@ int odapi_get_formatted_spectrum(int deviceId, int *errorCode, double *buffer, i
     int count = bufferLength < model->pixels ? bufferLength : model->pixels;
     int width = device->boxcar_width;
     double scan[MAXIMUM_PIXELS];
-    for (int i = 0; i < count; i++) {
-        buffer[i] = 0.0;
+    /* The simulated source has no noise, so every one of the scans to average is this same scan,
+       and their average is the scan itself: it is computed once. */
+    for (int i = 0; i < model->pixels; i++) {
+        double rate = model->sensitivity * light(wavelength(model, i));
+        scan[i] = fmin(rate * device->integration_time, model->maximum_intensity);
     }
-    for (unsigned int s = 0; s < device->scans_to_average; s++) {
-        for (int i = 0; i < model->pixels; i++) {
-            double rate = model->sensitivity * light(wavelength(model, i));
-            scan[i] = fmin(rate * device->integration_time, model->maximum_intensity);
-        }
-        for (int i = 0; i < count; i++) {
-            double sum = 0.0;
-            int used = 0;
-            for (int j = i - width; j <= i + width; j++) {
-                if (j >= 0 && j < model->pixels) {
-                    sum += scan[j];
-                    used++;
-                }
+    for (int i = 0; i < count; i++) {
+        double sum = 0.0;
+        int used = 0;
+        for (int j = i - width; j <= i + width; j++) {
+            if (j >= 0 && j < model->pixels) {
+                sum += scan[j];
+                used++;
             }
-            buffer[i] += sum / used;
         }
-    }
-    for (int i = 0; i < count; i++) {
-        buffer[i] /= device->scans_to_average;
+        buffer[i] = sum / used;
     }
     return count;
 }
