@@ -248,7 +248,7 @@ public sealed class OceanDirectSession : IDisposable
     private void Dispose(bool disposing)
     {
         // This early check runs without the lock, so two concurrent Dispose calls can both pass
-        // it; shutdown is then guarded only by the lock order inside.
+        // it; the check is repeated under the lock so only one of them shuts down.
         if (this.DisposedValue)
         {
             return;
@@ -256,6 +256,11 @@ public sealed class OceanDirectSession : IDisposable
 
         lock (this.SyncRoot)
         {
+            if (this.DisposedValue)
+            {
+                return;
+            }
+
             if (disposing)
             {
                 // Devices still open are closed before shutdown, ignoring close errors so every id

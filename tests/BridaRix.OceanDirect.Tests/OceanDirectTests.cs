@@ -1,3 +1,5 @@
+using System.Reflection;
+
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BridaRix.OceanDirect.Tests;
@@ -8,7 +10,8 @@ namespace BridaRix.OceanDirect.Tests;
 public sealed class OceanDirectTests
 {
     /// <summary>
-    /// Only one session is active at a time, and a new one starts after Dispose.
+    /// Only one session is active at a time, and a new one starts after Dispose. A Dispose that
+    /// waited for the session's lock while another disposed it leaves the next session running.
     /// </summary>
     [Fact]
     public void OnlyOneSessionIsActiveAtATime()
@@ -18,7 +21,31 @@ public sealed class OceanDirectTests
             Assert.Throws<InvalidOperationException>(() => new OceanDirectSession());
         }
 
-        using var next = new OceanDirectSession();
+        var next = new OceanDirectSession();
+        var syncRoot = typeof(OceanDirectSession)
+            .GetProperty("SyncRoot", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .GetValue(next)!;
+        var waiting = new Thread(next.Dispose);
+        OceanDirectSession last;
+        OceanDirectDevice device;
+        lock (syncRoot)
+        {
+            waiting.Start();
+            while (waiting.ThreadState != ThreadState.WaitSleepJoin)
+            {
+                Thread.Sleep(10);
+            }
+
+            next.Dispose();
+            last = new OceanDirectSession();
+            device = last.OpenDevice(last.FindDeviceIds()[0]);
+        }
+
+        waiting.Join();
+        using (last)
+        {
+            Assert.Equal("SimSpec-2048", device.GetDeviceName());
+        }
     }
 
     /// <summary>
